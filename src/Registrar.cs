@@ -22,12 +22,12 @@ namespace BreakpadClientSharp
                 return;
 
             //incase our paths are wrong, give a full path
-            string d = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BreakpadClient.dll");
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BreakpadClient.dll");
                  
-            BreakpadClient = NativeMethods.LoadLibrary(d);
+            BreakpadClient = NativeMethods.LoadLibrary(path);
 
             if (BreakpadClient == IntPtr.Zero)
-                throw new FileNotFoundException("Native BreakpadClient.dll not present", d);
+                throw new FileNotFoundException("Native BreakpadClient.dll not present", path);
 
             dInitialise Initialise=GetFunction<dInitialise>(BreakpadClient, "Initialise");
 
