@@ -51,8 +51,7 @@ namespace BreakpadClientSharp
             if (BreakpadClient == IntPtr.Zero)
                 throw new InvalidOperationException("You didnt call register, or it failed");
 
-            dFail Fail = GetFunction<dFail>(BreakpadClient, "Fail");
-            Fail();
+            GetFunction<dFail>(BreakpadClient, "Fail")();
         }
 
         public static void Free()
