@@ -43,7 +43,7 @@ namespace BreakpadClientSharp
             nint ptr = NativeMethods.GetProcAddress(pDll, method);
             // No null check on ptr, so a missing export fails inside the delegate conversion
             // rather than with a clear message.
-            return (Marshal.GetDelegateForFunctionPointer(ptr, typeof(T)) as T);
+            return Marshal.GetDelegateForFunctionPointer<T>(ptr);
         }
 
         public static void Fail()
