@@ -38,7 +38,7 @@ namespace BreakpadClientSharp
             Initialise(dumpFolder, callback);
         }
 
-        private static T GetFunction<T>( nint pDll, string method) where T:class
+        private static T GetFunction<T>( nint pDll, string method)
         {
             nint ptr = NativeMethods.GetProcAddress(pDll, method);
             // No null check on ptr, so a missing export fails inside the delegate conversion
